@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.IO;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
@@ -49,18 +50,15 @@ namespace IrbiNet
                 tcpClient.Connect(uri1.Host, uri1.Port);
 
                 var networkStream = tcpClient.GetStream();
-                // Uses bare LF line endings; HTTP/1.0 makes the server close after one response.
-                var sendData = string.Format("{0} {1} HTTP/1.0\nHost: {2}\n\n", method, path, host);
+                // HTTP/1.0 makes the server close after one response.
+                var sendData = string.Format("{0} {1} HTTP/1.0\r\nHost: {2}\r\n\r\n", method, path, host);
                 var sendBuf = Encoding.Default.GetBytes(sendData);
                 networkStream.Write(sendBuf, 0, sendBuf.Length);
 
-                // Only one Read is made, so at most 10000 bytes come back, and only what arrived
-                // in the first read.
-                var answerBuf = new byte[10000];
-                var length = networkStream.Read(answerBuf, 0, answerBuf.Length);
-                if (length <= 0) return null;
-                var realAnswerBuf = new byte[length];
-                Array.Copy(answerBuf, realAnswerBuf, length);
+                var answerBuf = new MemoryStream();
+                networkStream.CopyTo(answerBuf);
+                if (answerBuf.Length <= 0) return null;
+                var realAnswerBuf = answerBuf.ToArray();
 
                 return realAnswerBuf;
             }
@@ -93,9 +91,9 @@ namespace IrbiNet
             Marshal.Copy(data, 0, buf, size);
 
             if (result == null) return;
-            // Anything longer than the caller's buffer is cut at size bytes, with no terminating
-            // zero when it fills the buffer exactly.
-            size = Math.Min(result.Length, size);
+            // Anything longer than the caller's buffer is cut at size - 1 bytes, so a terminating
+            // zero always stays.
+            size = Math.Min(result.Length, size - 1);
             Marshal.Copy(result, 0, buf, size);
         }
 
@@ -158,15 +156,16 @@ namespace IrbiNet
             var buffer = GetContent(buf1, "GET");
             if (buffer == null) return 0;
             var separatorLength = 2;
-            // Header and body are split at the first blank line, trying LF LF before CR LF CR LF;
+            // Header and body are split at the first blank line, LF LF or CR LF CR LF;
             // for a 100-byte buffer with CR LF CR LF at 40 the body is bytes 44 to 99, 56 bytes.
             var index = FindArray(buffer, new byte[] { 0xa, 0xa });
-            if (index < 0)
+            var crLfIndex = FindArray(buffer, new byte[] { 0xd, 0xa, 0xd, 0xa });
+            if (crLfIndex >= 0 && (index < 0 || crLfIndex < index))
             {
-                index = FindArray(buffer, new byte[] { 0xd, 0xa, 0xd, 0xa });
-                if (index < 0) return 0;
+                index = crLfIndex;
                 separatorLength = 4;
             }
+            if (index < 0) return 0;
             var len = (buffer.Length - index) - separatorLength;
             var realAnswerBuf = new byte[len];
             Array.Copy(buffer, index + separatorLength, realAnswerBuf, 0, len);

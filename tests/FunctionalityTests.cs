@@ -113,5 +113,33 @@ namespace IrbiNet.Tests
             Assert.Equal(1, result);
             Assert.Equal("", text);
         }
+
+        [Fact]
+        public void RequestLinesEndInCrLf()
+        {
+            var (_, request, _, _) = Call(Functionality.GetHttpCode, "127.0.0.1:PORT/", 100, Head);
+            Assert.DoesNotMatch("[^\r]\n", request);
+        }
+
+        [Fact]
+        public void GetPageContentReadsBodyWrittenAfterPause()
+        {
+            var (_, _, _, text) = Call(Functionality.GetPageContent, "127.0.0.1:PORT/", 1000, Head, "late body");
+            Assert.Equal("late body", text);
+        }
+
+        [Fact]
+        public void GetPageContentSplitsAtFirstBlankLine()
+        {
+            var (_, _, _, text) = Call(Functionality.GetPageContent, "127.0.0.1:PORT/", 1000, Head + "body\n\nafter blank\n");
+            Assert.Equal("body\n\nafter blank\n", text);
+        }
+
+        [Fact]
+        public void LongResultIsCutBeforeLastByte()
+        {
+            var (_, _, output, _) = Call(Functionality.GetPageContent, "127.0.0.1:PORT/", 5, Head + "abcdefgh");
+            Assert.Equal(Encoding.ASCII.GetBytes("abcd\0"), output);
+        }
     }
 }
