@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
-using IrbiNet;
 using Xunit;
 
 namespace IrbiNet.Tests
