@@ -55,10 +55,16 @@ namespace IrbiNet
                 var sendBuf = Encoding.Default.GetBytes(sendData);
                 networkStream.Write(sendBuf, 0, sendBuf.Length);
 
-                var answerBuf = new MemoryStream();
-                networkStream.CopyTo(answerBuf);
-                if (answerBuf.Length <= 0) return null;
-                var realAnswerBuf = answerBuf.ToArray();
+                var answerBuf = new byte[10000];
+                var length = networkStream.Read(answerBuf, 0, answerBuf.Length);
+                if (length <= 0) return null;
+                var answer = new MemoryStream();
+                while (length > 0)
+                {
+                    answer.Write(answerBuf, 0, length);
+                    length = networkStream.Read(answerBuf, 0, answerBuf.Length);
+                }
+                var realAnswerBuf = answer.ToArray();
 
                 return realAnswerBuf;
             }
