@@ -41,7 +41,7 @@ namespace IrbiNet
                     proxy = "http://" + proxy;
                 // Through a proxy the request line carries the full absolute URI, while the Host
                 // header still names the target host.
-                path = uri.ToString();
+                path = uri.AbsoluteUri;
                 uri1 = new Uri(proxy);
             }
 

@@ -90,9 +90,9 @@ namespace IrbiNet.Tests
         [Fact]
         public void ProxyGetsAbsoluteUriAndTargetHost()
         {
-            var (result, request, _, text) = Call(Functionality.GetPageContent, "127.0.0.1:PORT|example.test/page", 1000, Head + "proxied");
+            var (result, request, _, text) = Call(Functionality.GetPageContent, "127.0.0.1:PORT|example.test/my%20page", 1000, Head + "proxied");
             Assert.Equal(1, result);
-            Assert.StartsWith("GET http://example.test/page HTTP/1.0", request);
+            Assert.StartsWith("GET http://example.test/my%20page HTTP/1.0", request);
             Assert.Contains("Host: example.test", request);
             Assert.Equal("proxied", text);
         }
