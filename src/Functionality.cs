@@ -32,7 +32,7 @@ namespace IrbiNet
                 address = "http://" + address;
 
             var uri = new Uri(address);
-            var uri1 = uri;
+            var connectUri = uri;
             var path = uri.PathAndQuery;
             var host = uri.Host;
             if (!string.IsNullOrEmpty(proxy))
@@ -42,12 +42,12 @@ namespace IrbiNet
                 // Through a proxy the request line carries the full absolute URI, while the Host
                 // header still names the target host.
                 path = uri.AbsoluteUri;
-                uri1 = new Uri(proxy);
+                connectUri = new Uri(proxy);
             }
 
             using (var tcpClient = new TcpClient())
             {
-                tcpClient.Connect(uri1.Host, uri1.Port);
+                tcpClient.Connect(connectUri.Host, connectUri.Port);
 
                 var networkStream = tcpClient.GetStream();
                 // HTTP/1.0 makes the server close after one response.
