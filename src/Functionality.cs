@@ -64,9 +64,8 @@ namespace IrbiNet
                     answer.Write(answerBuf, 0, length);
                     length = networkStream.Read(answerBuf, 0, answerBuf.Length);
                 }
-                var realAnswerBuf = answer.ToArray();
 
-                return realAnswerBuf;
+                return answer.ToArray();
             }
         }
 
